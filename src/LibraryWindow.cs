@@ -161,7 +161,7 @@ internal sealed class LibraryWindow : Form
         if (key != null) request.Headers.TryAddWithoutValidation("x-hearth-local-key", key);
         // Only POST sends a body. A null body becomes an empty JSON object.
         if (method == "POST") request.Content = new StringContent(body ?? "{}", Encoding.UTF8, "application/json");
-        using var response = client.Send(request);
+        using var response = client.SendAsync(request).Result;
         response.EnsureSuccessStatusCode();
         return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
     }
