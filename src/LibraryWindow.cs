@@ -50,7 +50,7 @@ internal sealed class LibraryWindow : Form
         status.Height = 52;
         body.Controls.Add(status);
         AddButton(body, "Open a private collection on this PC", StartCollection);
-        AddButton(body, "Open Player & Photos", () => Open(Origin));
+        AddButton(body, "Open Player && Photos", () => Open(Origin));
         AddButton(body, "Copy local sign-in password", () =>
         {
             // The status call runs first, presumably so the server is reachable before config.json
@@ -161,7 +161,7 @@ internal sealed class LibraryWindow : Form
         if (key != null) request.Headers.TryAddWithoutValidation("x-hearth-local-key", key);
         // Only POST sends a body. A null body becomes an empty JSON object.
         if (method == "POST") request.Content = new StringContent(body ?? "{}", Encoding.UTF8, "application/json");
-        using var response = client.SendAsync(request).Result;
+        using var response = client.SendAsync(request).GetAwaiter().GetResult();
         response.EnsureSuccessStatusCode();
         return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
     }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 
@@ -13,7 +14,7 @@ internal static class Driver
     internal static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
     // What each answered dialog said: its message, or the text of its labels.
     internal static readonly List<string> Seen = new();
-    private static readonly Queue<(string Button, Action<Form>? Fill)> answers = new();
+    private static readonly Queue<(string? Button, Action<Form>? Fill)> answers = new();
 
     internal static string Said => string.Join("\n", Seen);
 
@@ -30,30 +31,50 @@ internal static class Driver
     }
 
     /// <summary>The next dialog that shows a button with this text gets <paramref name="fill"/>,
-    /// then that button is clicked.</summary>
-    internal static void Answer(string button, Action<Form>? fill = null) => answers.Enqueue((button, fill));
+    /// then that button is clicked; with no button text, the next dialog is closed.</summary>
+    internal static void Answer(string? button, Action<Form>? fill = null) => answers.Enqueue((button, fill));
 
-    /// <summary>Starts a real LibraryWindow on a UI thread of its own, runs the steps once it is
-    /// shown, then closes it as the user would.</summary>
-    internal static void Run(Func<LibraryWindow, Task> steps)
+    // One UI thread for the whole run, as in the program: Mono posts every await's continuation to
+    // the thread that first ran a message loop.
+    private static readonly Control ui = StartUi();
+
+    private static Control StartUi()
     {
-        Exception? error = null;
+        var control = new Control();
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            _ = control.Handle;
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => AnswerOpenDialog();
             timer.Start();
-            var window = new LibraryWindow();
-            window.Shown += async (_, _) =>
-            {
-                try { await steps(window); } catch (Exception exception) { error = exception; }
-                if (!window.IsDisposed) window.Close();
-            };
-            Application.Run(window);
-        });
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("The window did not close.");
+        ready.Wait();
+        return control;
+    }
+
+    /// <summary>Opens a real LibraryWindow, runs the steps once it is shown, then closes it as the
+    /// user would.</summary>
+    internal static void Run(Action<LibraryWindow> steps)
+    {
+        Exception? error = null;
+        using var closed = new ManualResetEventSlim();
+        ui.BeginInvoke(new Action(() =>
+        {
+            var window = new LibraryWindow();
+            window.FormClosed += (_, _) => closed.Set();
+            window.Shown += (_, _) =>
+            {
+                try { steps(window); } catch (Exception exception) { error = exception; }
+                if (!window.IsDisposed) window.Close();
+            };
+            window.Show();
+        }));
+        if (!closed.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("The window did not close; seen: " + Said);
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
@@ -62,15 +83,35 @@ internal static class Driver
         if (answers.Count == 0) return;
         foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
         {
-            if (!form.Visible || form is LibraryWindow || Find<Button>(form, answers.Peek().Button) is not { } button) continue;
-            var (_, fill) = answers.Dequeue();
+            var (text, fill) = answers.Peek();
+            var button = text == null ? null : Find<Button>(form, text);
+            if (!form.Visible || !form.Modal || (text != null && button == null)) continue;
+            answers.Dequeue();
             var message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
             Seen.Add(message ?? string.Join("\n", All<Label>(form).Select(label => label.Text)));
             fill?.Invoke(form);
             // Clicked later, so a dialog that this click opens is answered by the next tick.
-            form.BeginInvoke(new Action(button.PerformClick));
+            form.BeginInvoke(button == null ? form.Close : new Action(button.PerformClick));
             return;
         }
+    }
+
+    /// <summary>Chooses a folder in Mono's folder dialog, a form of its own whose folder tree
+    /// knows the dialog.</summary>
+    internal static Action<Form> Pick(string path) => form =>
+    {
+        var tree = All<TreeView>(form).Single();
+        ((FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree)).SelectedPath = path;
+    };
+
+    internal static Dictionary<string, object> Config() => WindowsUpdates.Decode(File.ReadAllText(Path.Combine(State, "config.json")));
+
+    internal static string[] List(Dictionary<string, object> source, string key) => ((object[])source[key]).Select(Convert.ToString).ToArray();
+
+    internal static bool Answering()
+    {
+        try { new WebClient().DownloadString("http://127.0.0.1:19473/api/auth/mode"); return true; }
+        catch (WebException) { return false; }
     }
 
     internal static IEnumerable<T> All<T>(Control root) where T : Control =>
@@ -80,9 +121,13 @@ internal static class Driver
 
     internal static void Click(Control root, string text) => (Find<Button>(root, text) ?? throw new Exception("No button " + text)).PerformClick();
 
-    internal static async Task Until(Func<bool> condition, int seconds = 30)
+    /// <summary>Waits on the UI thread, which goes on handling the window's messages.</summary>
+    internal static void Until(Func<bool> condition, int seconds = 30)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(50))
+        {
             if (DateTime.UtcNow > end) throw new TimeoutException("Waited in vain.");
+            Application.DoEvents();
+        }
     }
 }

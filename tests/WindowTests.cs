@@ -15,7 +15,6 @@ public class WindowTests
         {
             Assert.True(window.Visible);
             Assert.NotNull(Find<Label>(window, "NorviDex 0.8.0"));
-            return Task.CompletedTask;
         });
     }
 
@@ -32,14 +31,14 @@ public class WindowTests
     {
         Reset(welcomed: false);
         Answer("Continue locally");
-        Run(_ => Task.CompletedTask);
+        Run(_ => { });
         Assert.Contains("Welcome to NorviDex", Said);
         Assert.Contains("\"lastWelcomeVersion\":\"0.8.0\"", UiState);
 
         Reset(welcomed: false);
         File.WriteAllText(Path.Combine(State, "config.json"), "{}");
         Answer("Continue locally");
-        Run(_ => Task.CompletedTask);
+        Run(_ => { });
         Assert.Contains("What is new in NorviDex 0.8.0", Said);
         Assert.DoesNotContain("Welcome to NorviDex", Said);
 
@@ -51,7 +50,6 @@ public class WindowTests
             Assert.Empty(Seen);
             Answer("Continue locally");
             Click(window, "What is new in NorviDex");
-            return Task.CompletedTask;
         });
         Assert.Contains("What is new in NorviDex 0.8.0", Said);
         Assert.Contains("\"lastWelcomeVersion\":\"9.0.0\"", UiState);
@@ -69,7 +67,6 @@ public class WindowTests
                 Answer("OK");
                 Click(window, "Connect to home in your browser");
             }
-            return Task.CompletedTask;
         });
         Assert.Equal(new[] { "Use a valid HTTPS home address or pairing invitation.", "Use a valid HTTPS home address or pairing invitation." }, Seen);
     }
