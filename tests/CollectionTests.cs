@@ -130,4 +130,70 @@ public class CollectionTests
             Assert.Throws<WebException>(() => new WebClient().DownloadString(url + "?label=Phone"));
         });
     }
+
+    [Fact]
+    public void DeviceIsApprovedOnlyWithItsCode()
+    {
+        Reset();
+        Answer("OK");
+        Answer("Approve matching device", form => Find<TextBox>(form, "Matching confirmation code")!.Text = "wrong");
+        Answer("OK");
+        Collection(window =>
+        {
+            Click(window, "Copy a one-use pairing invitation");
+            var code = WindowsUpdates.Text(WindowsUpdates.Decode(new WebClient().DownloadString(Clipboard.GetText() + "?label=Phone")), "code");
+            Answer("Approve matching device", form => Find<TextBox>(form, "Matching confirmation code")!.Text = code);
+            Click(window, "Review pairing requests");
+        });
+        Assert.Contains("400 (Bad Request)", Said);
+        var device = (Dictionary<string, object>)Assert.Single((object[])Config()["devices"]);
+        Assert.Equal("Phone", device["label"]);
+    }
+
+    [Fact]
+    public void PhotosAccessIsSavedPerDevice()
+    {
+        Reset();
+        File.WriteAllText(Path.Combine(State, "config.json"), "{\"devices\":[{\"id\":\"a\",\"label\":\"Phone\",\"kind\":\"device\",\"personal_access\":[]},{\"id\":\"b\",\"label\":\"Tablet\",\"kind\":\"device\",\"personal_access\":[]}]}");
+        bool[] shown = [];
+        Answer("Save access", form => All<CheckBox>(form).First().Checked = true);
+        Answer("OK");
+        Answer(null);
+        Answer(null, form => shown = All<CheckBox>(form).Select(box => box.Checked).ToArray());
+        Collection(window =>
+        {
+            Click(window, "Manage Photos device access");
+            Click(window, "Manage Photos device access");
+        });
+        Assert.Equal(new[] { true, false }, shown);
+        var devices = ((object[])Config()["devices"]).Cast<Dictionary<string, object>>().ToArray();
+        Assert.Equal(new[] { "photos" }, List(devices[0], "personal_access"));
+        Assert.Empty(List(devices[1], "personal_access"));
+    }
+
+    [Fact]
+    public void ArtworkSettingsAreSavedAndTheTokenKeptOrDeleted()
+    {
+        Reset();
+        var shown = "";
+        Answer("Save", form =>
+        {
+            Find<CheckBox>(form, "MusicBrainz / Cover Art Archive")!.Checked = true;
+            Find<TextBox>(form, "Contact email or project URL for MusicBrainz")!.Text = "me@example.org";
+            Find<TextBox>(form, "TMDB API Read Access Token")!.Text = "token";
+        });
+        Answer("Save", form => shown = Find<CheckBox>(form, "MusicBrainz / Cover Art Archive")!.Checked + " " + Find<TextBox>(form, "Contact email or project URL for MusicBrainz")!.Text);
+        Collection(window =>
+        {
+            Click(window, "Online artwork settings");
+            Click(window, "Online artwork settings");
+            Assert.Equal("token", ((Dictionary<string, object>)Config()["artwork"])["tmdb_token"]);
+            Answer("Save", form => Find<CheckBox>(form, "Delete saved TMDB token")!.Checked = true);
+            Click(window, "Online artwork settings");
+        });
+        Assert.Equal("True me@example.org", shown);
+        var artwork = (Dictionary<string, object>)Config()["artwork"];
+        Assert.Equal(true, artwork["music"]);
+        Assert.False(artwork.ContainsKey("tmdb_token"));
+    }
 }
