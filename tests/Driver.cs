@@ -40,10 +40,11 @@ internal static class Driver
 
     private static Control StartUi()
     {
-        var control = new Control();
+        Control? control = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
+            control = new Control();
             _ = control.Handle;
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => AnswerOpenDialog();
@@ -54,7 +55,7 @@ internal static class Driver
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
-        return control;
+        return control!;
     }
 
     /// <summary>Opens a real LibraryWindow, runs the steps once it is shown, then closes it as the
