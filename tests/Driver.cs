@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -14,7 +15,7 @@ internal static class Driver
     internal static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
     // What each answered dialog said: its message, or the text of its labels.
     internal static readonly List<string> Seen = new();
-    private static readonly Queue<(string? Button, Action<Form>? Fill)> answers = new();
+    private static readonly ConcurrentQueue<(string? Button, Action<Form>? Fill)> answers = new();
 
     internal static string Said => string.Join("\n", Seen);
 
@@ -27,7 +28,7 @@ internal static class Driver
         if (welcomed) File.WriteAllText(Path.Combine(State, "ui-state.json"), "{\"lastWelcomeVersion\":\"0.8.0\"}");
         File.WriteAllText(Path.Combine(State, "windows-updates.json"), "{\"automatic\":" + (automatic ? "true" : "false") + "}");
         Seen.Clear();
-        answers.Clear();
+        while (answers.TryDequeue(out _)) { }
     }
 
     /// <summary>The next dialog that shows a button with this text gets <paramref name="fill"/>,
@@ -35,7 +36,7 @@ internal static class Driver
     internal static void Answer(string? button, Action<Form>? fill = null) => answers.Enqueue((button, fill));
 
     // One UI thread for the whole run, as in the program: Mono posts every await's continuation to
-    // the thread that first ran a message loop.
+    // the thread that made the first control.
     private static readonly Control ui = StartUi();
 
     private static Control StartUi()
@@ -81,13 +82,13 @@ internal static class Driver
 
     private static void AnswerOpenDialog()
     {
-        if (answers.Count == 0) return;
         foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
         {
-            var (text, fill) = answers.Peek();
+            if (!answers.TryPeek(out var answer)) return;
+            var (text, fill) = answer;
             var button = text == null ? null : Find<Button>(form, text);
             if (!form.Visible || !form.Modal || (text != null && button == null)) continue;
-            answers.Dequeue();
+            answers.TryDequeue(out _);
             var message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
             Seen.Add(message ?? string.Join("\n", All<Label>(form).Select(label => label.Text)));
             fill?.Invoke(form);
