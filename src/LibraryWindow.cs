@@ -182,8 +182,10 @@ internal sealed class LibraryWindow : Form
     {
         if (ownedServer is { HasExited: false }) return;
         // A reply from the port means some other host owns it, so starting is refused. Only
-        // connection failures and timeouts fall through to launch a new process.
+        // connection failures and timeouts fall through to launch a new process. An error status
+        // is a reply too: EnsureSuccessStatusCode throws it without an inner exception.
         try { Http("api/auth/mode", "GET", null, new(), timeout: 1000); throw new Exception("A NorviDex host is already running. Use its existing console."); }
+        catch (HttpRequestException error) when (error.InnerException == null) { throw new Exception("A NorviDex host is already running. Use its existing console."); }
         catch (HttpRequestException) { }
         catch (TaskCanceledException) { }
         ownedServer = Process.Start(new ProcessStartInfo(Path.Combine(directory, "hearth.exe"), "--listen 127.0.0.1:19473 --local-only")
