@@ -231,7 +231,7 @@ internal sealed class LibraryWindow : Form
         return dialog;
     }
 
-    private static void CopyText(FlowLayoutPanel panel, string text, int width = 520) =>
+    private static void AddText(FlowLayoutPanel panel, string text, int width = 520) =>
         panel.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new(width, 0), Margin = new(3, 8, 3, 12) });
 
     private void ManageFolders()
@@ -261,7 +261,7 @@ internal sealed class LibraryWindow : Form
         // valid.
         select.SelectedIndex = 0;
         panel.Controls.Add(select);
-        CopyText(panel, "Change the selected location or remove it from NorviDex. Original files stay on your drives.");
+        AddText(panel, "Change the selected location or remove it from NorviDex. Original files stay on your drives.");
         AddButton(panel, "Change location…", () =>
         {
             var folder = folders[select.SelectedIndex];
@@ -290,7 +290,7 @@ internal sealed class LibraryWindow : Form
         foreach (var request in requests) select.Items.Add(Value(request, "label"));
         select.SelectedIndex = 0;
         panel.Controls.Add(select);
-        CopyText(panel, "Compare the code with the requesting device before approving. Photos access is granted separately.");
+        AddText(panel, "Compare the code with the requesting device before approving. Photos access is granted separately.");
         var code = new TextBox { Width = 520, AccessibleName = "Matching confirmation code" };
         panel.Controls.Add(code);
         AddButton(panel, "Approve matching device", () =>
@@ -308,7 +308,7 @@ internal sealed class LibraryWindow : Form
         using var dialog = Dialog("Personal library access", out var panel);
         foreach (var selected in devices)
         {
-            CopyText(panel, Value(selected, "label") + " · " + Value(selected, "kind"));
+            AddText(panel, Value(selected, "label") + " · " + Value(selected, "kind"));
             // The box starts checked only if personal_access holds the string "photos". A missing
             // or non-list value leaves it unchecked.
             var photos = selected.TryGetValue("personal_access", out var value) && value is System.Collections.IEnumerable items && items.Cast<object?>().Any(x => Convert.ToString(x) == "photos");
@@ -329,14 +329,14 @@ internal sealed class LibraryWindow : Form
     {
         var settings = Request("api/admin/artwork/settings");
         using var dialog = Dialog("Online artwork", out var panel);
-        CopyText(panel, "Local art works offline. Online lookups send media titles and artists to providers. Photos, personal files and folder paths are never sent.");
+        AddText(panel, "Local art works offline. Online lookups send media titles and artists to providers. Photos, personal files and folder paths are never sent.");
         var music = new CheckBox { Text = "MusicBrainz / Cover Art Archive", AutoSize = true, Checked = Flag(settings, "music") };
         var movies = new CheckBox { Text = "TMDB movie posters", AutoSize = true, Checked = Flag(settings, "movies") };
         panel.Controls.Add(music); panel.Controls.Add(movies);
-        CopyText(panel, "Contact email or project URL for MusicBrainz");
+        AddText(panel, "Contact email or project URL for MusicBrainz");
         var contact = new TextBox { Width = 520, Text = Value(settings, "contact"), AccessibleName = "Contact email or project URL for MusicBrainz" };
         panel.Controls.Add(contact);
-        CopyText(panel, "TMDB token (blank keeps the saved token)");
+        AddText(panel, "TMDB token (blank keeps the saved token)");
         var token = new TextBox { Width = 520, UseSystemPasswordChar = true, AccessibleName = "TMDB API Read Access Token" };
         panel.Controls.Add(token);
         var clear = new CheckBox { Text = "Delete saved TMDB token", AutoSize = true };
@@ -373,14 +373,14 @@ internal sealed class LibraryWindow : Form
         using var dialog = Dialog("NorviDex " + version, out var panel);
         dialog.ClientSize = new(600, 580);
         panel.Controls.Add(new Label { Text = Value(content, "title"), Font = new("Georgia", 24), AutoSize = true, MaximumSize = new(520, 0) });
-        CopyText(panel, Value(content, "description"));
+        AddText(panel, Value(content, "description"));
         var features = Rows(content, "features");
         foreach (var feature in features)
         {
-            CopyText(panel, Value(feature, "title"));
-            CopyText(panel, Value(feature, "body"));
+            AddText(panel, Value(feature, "title"));
+            AddText(panel, Value(feature, "body"));
         }
-        CopyText(panel, "Sign in on the web to see your account and linked libraries. Connecting the Windows player still uses a home-library invitation and approval.");
+        AddText(panel, "Sign in on the web to see your account and linked libraries. Connecting the Windows player still uses a home-library invitation and approval.");
         AddButton(panel, "Sign in on the web", () => { Open("https://app.example/app/"); dialog.Close(); });
         var continueButton = AddButton(panel, "Continue locally", dialog.Close);
         dialog.CancelButton = continueButton;
