@@ -306,19 +306,19 @@ internal sealed class LibraryWindow : Form
         var devices = Rows(Request("api/security/devices", null, "GET"), "devices");
         if (devices.Length == 0) { Notice("No paired devices yet."); return; }
         using var dialog = Dialog("Personal library access", out var panel);
-        foreach (var selected in devices)
+        foreach (var device in devices)
         {
-            AddText(panel, Value(selected, "label") + " · " + Value(selected, "kind"));
+            AddText(panel, Value(device, "label") + " · " + Value(device, "kind"));
             // The box starts checked only if personal_access holds the string "photos". A missing
             // or non-list value leaves it unchecked.
-            var photos = selected.TryGetValue("personal_access", out var value) && value is System.Collections.IEnumerable items && items.Cast<object?>().Any(x => Convert.ToString(x) == "photos");
+            var photos = device.TryGetValue("personal_access", out var value) && value is System.Collections.IEnumerable items && items.Cast<object?>().Any(x => Convert.ToString(x) == "photos");
             var toggle = new CheckBox { Text = "Photos", Checked = photos, AutoSize = true };
             panel.Controls.Add(toggle);
             AddButton(panel, "Save access", () =>
             {
                 // Each device gets its own button bound to that device's id and checkbox. Files
                 // access is always sent as false.
-                Request("api/admin/archive/permissions", Map("device", Value(selected, "id"), "photos", toggle.Checked, "files", false));
+                Request("api/admin/archive/permissions", Map("device", Value(device, "id"), "photos", toggle.Checked, "files", false));
                 Notice("Access updated. Previously downloaded copies cannot be recalled.");
             });
         }
