@@ -117,20 +117,20 @@ internal static class WindowsUpdates {
         } finally { if (File.Exists(path + ".partial")) File.Delete(path + ".partial"); }
     }
     internal static void SelfTest() {
-        var firstPath = Path.GetTempFileName();
+        var path = Path.GetTempFileName();
         using var signer = new RSACryptoServiceProvider(3072) { PersistKeyInCsp = false };
         try {
-            File.WriteAllBytes(firstPath, new byte[4096]);
+            File.WriteAllBytes(path, new byte[4096]);
             var data = new Dictionary<string, object> {
                 ["version"] = "0.8.1",
                 ["url"] = "https://www.norvidex.com/updates/NorviDex-0.8.1-Windows-x64-Setup.exe",
                 ["bytes"] = 4096,
-                ["sha256"] = Hash(firstPath)
+                ["sha256"] = Hash(path)
             };
             var manifest = Json.Serialize(data);
             var signature = Convert.ToBase64String(signer.SignData(Encoding.UTF8.GetBytes(manifest), "SHA256"));
             var key = signer.ToXmlString(false);
-            var update = new ReadyUpdate { Path = firstPath, Version = "0.8.1", Manifest = manifest, Signature = signature };
+            var update = new ReadyUpdate { Path = path, Version = "0.8.1", Manifest = manifest, Signature = signature };
             VerifyDownload(update, key);
             // The version must be newer than the installed one to return true: it is true against
             // 0.8.0 and false against the same 0.8.1 and the higher 0.9.0.
@@ -142,9 +142,9 @@ internal static class WindowsUpdates {
             }
             // A file of the same size with one changed byte must fail the checksum; the 3000-byte
             // file after it must fail the size check.
-            var tampered = new byte[4096]; tampered[0] = 1; File.WriteAllBytes(firstPath, tampered);
+            var tampered = new byte[4096]; tampered[0] = 1; File.WriteAllBytes(path, tampered);
             MustReject(() => VerifyDownload(update, key));
-            File.WriteAllBytes(firstPath, new byte[3000]);
+            File.WriteAllBytes(path, new byte[3000]);
             MustReject(() => VerifyDownload(update, key));
             foreach (var bad in new[] { "http://www.norvidex.com/update.exe", "https://evil.example/update.exe" }) {
                 data["url"] = bad;
@@ -154,7 +154,7 @@ internal static class WindowsUpdates {
             data["bytes"] = 536_870_913;
             MustReject(() => ValidateManifest(data, "0.8.0"));
         } finally {
-            File.Delete(firstPath);
+            File.Delete(path);
         }
     }
     private static void MustReject(Action action) { bool refused = false; try { action(); } catch { refused = true; } if (!refused) throw new Exception("Unsafe update accepted."); }
