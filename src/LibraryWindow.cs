@@ -374,16 +374,14 @@ internal sealed class LibraryWindow : Form
         dialog.ClientSize = new(600, 580);
         panel.Controls.Add(new Label { Text = Value(content, "title"), Font = new("Georgia", 24), AutoSize = true, MaximumSize = new(520, 0) });
         AddText(panel, Value(content, "description"));
-        var features = Rows(content, "features");
-        foreach (var feature in features)
+        foreach (var feature in Rows(content, "features"))
         {
             AddText(panel, Value(feature, "title"));
             AddText(panel, Value(feature, "body"));
         }
         AddText(panel, "Sign in on the web to see your account and linked libraries. Connecting the Windows player still uses a home-library invitation and approval.");
         AddButton(panel, "Sign in on the web", () => { Open("https://app.example/app/"); dialog.Close(); });
-        var continueButton = AddButton(panel, "Continue locally", dialog.Close);
-        dialog.CancelButton = continueButton;
+        dialog.CancelButton = AddButton(panel, "Continue locally", dialog.Close);
         dialog.ShowDialog(this);
         // The stored version only moves forward, so replaying older notes never lowers it.
         if (!Version.TryParse(Value(ui, "lastWelcomeVersion"), out var previous) || previous < new Version(version))
@@ -459,8 +457,7 @@ internal sealed class LibraryWindow : Form
                 // The download is checked against the key in release.json each time before
                 // install, not only when it was fetched.
                 WindowsUpdates.VerifyDownload(ready, Value(release, "updatePublicKeyXml"));
-                var answer = MessageBox.Show(this, "Install the update and reopen NorviDex? Listening and hosting will pause briefly. Your collection and settings will be kept.", "Update NorviDex", MessageBoxButtons.OKCancel);
-                if (answer != DialogResult.OK) return;
+                if (MessageBox.Show(this, "Install the update and reopen NorviDex? Listening and hosting will pause briefly. Your collection and settings will be kept.", "Update NorviDex", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
                 // Only a server this window started counts for restart. An outside host does not.
                 restartHosting = ownedServer is { HasExited: false };
                 pendingInstaller = ready.Path;
